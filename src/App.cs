@@ -1,0 +1,5 @@
+namespace JallaLin {
+    public class App {
+        private static int DELAY = 500;
+    }
+}
