@@ -75,7 +75,9 @@ namespace JallaLin {
         }
 
         private ushort FlagsNum(string flg) {
-            return 0x0000;
+            if(flg.StartsWith("0x"))
+                return Convert.ToUInt16(flg.Substring(2), 16);
+            return UInt16.Parse(flg);
         }
     }
 }

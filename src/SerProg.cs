@@ -73,8 +73,8 @@ namespace JallaLin {
             /* write eeprom meta data */
             if(!api.WriteEeprom(com, 120000 + jntImg.BootAddr, pages, TRIES) 
                 || !api.WriteEeprom(com, 120002 + jntImg.BootAddr, appid, TRIES) 
-                || !api.WriteEeprom(com, 120004 + jntImg.BootAddr, vers, TRIES) 
-                || !api.WriteEeprom(com, 120006 + jntImg.BootAddr, pcbid, TRIES) 
+                || !api.WriteEeprom(com, 120004 + jntImg.BootAddr, pcbid, TRIES) 
+                || !api.WriteEeprom(com, 120006 + jntImg.BootAddr, vers, TRIES) 
                 || !api.WriteEeprom(com, 120008 + jntImg.BootAddr, flgs, TRIES) 
                 || !api.WriteEeprom(com, 120010 + jntImg.BootAddr, zero, TRIES)) {
                 Console.WriteLine("SerProg.Program(): error write 120,000");

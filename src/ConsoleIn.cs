@@ -1,0 +1,9 @@
+using System;
+
+namespace JallaLin {
+    public class ConsoleIn {
+        public static string GetStringInput() {
+            return Console.ReadLine();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JallaLin {
+    public interface IAvrImage {
+        int PageCount { get; }
+        Hex[] GetPaddedPage(int index);
+        byte GetPageCksum(int index);
+    }
+}

@@ -1,0 +1,5 @@
+namespace JallaLin {
+    public interface ISerProg {
+        bool Program(JntImage jntImg, Serial com);
+    }
+}
