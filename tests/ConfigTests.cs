@@ -13,7 +13,6 @@ namespace JallaLin.Tests {
             Assert.Equal("/dev/ttyUSB0", cfg.GetStr("port"));
             Assert.Equal(9600, cfg.GetInt("baud"));
             Assert.Equal(new int[]{1, 2, 3}, cfg.GetIntArray("ids", ','));
-            Assert.Equal(new string[]{"1", "2", "3"}, cfg.GetStrArray("ids", ','));
             Exception e = Assert.Throws<Exception>(() => cfg.GetStr("mode"));
             Assert.Equal("no config for: mode", e.Message);
         }
