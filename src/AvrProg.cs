@@ -19,7 +19,7 @@ namespace JallaLin {
 
             for(int i=0; i<avrImg.PageCount; i+=1) {
                 curr_page = i;
-                SendAddress(com, (ushort)(i*128));
+                if(!SendAddress(com, (ushort)(i*128))) return false;
                 bool success = ProgramPage(com, target, avrImg.GetPaddedPage(i));
                 if(!success) return false;
                 checksums[i] = new Hex(avrImg.GetPageCksum(i));
@@ -150,7 +150,7 @@ namespace JallaLin {
 
                 ArrayList<Hex> data = new ArrayList<Hex>();
                 Console.WriteLine("recv: ");
-                for(; length>0; length-=1) {
+                for(int n=length; n>0; n-=1) {
                     com.WaitForResponse();
                     Hex curr = com.NextHex();
                     data.Add(curr);

@@ -48,8 +48,8 @@ namespace JallaLin {
 
             for(int i=0; i<jntImg.PageCount; i+=1) {
                 curr_page = i;
-                SendAddress(com, (ushort)(i*128));
-                ProgramPage(com, target, jntImg.GetPaddedPage(i));
+                if(!SendAddress(com, (ushort)(i*128))) return false;
+                if(!ProgramPage(com, target, jntImg.GetPaddedPage(i))) return false;
                 checksums[i] = new Hex(jntImg.GetPageCksum(i));
             }
 
@@ -61,24 +61,24 @@ namespace JallaLin {
             byte[] flgs = ToBytePair(jntImg.Flags);
 
             ushort addr = (ushort)(target=='E' ? 60000 : 60500);
-            SendAddress(com, addr);
-            ProgramPage(com, (char)69, new Hex[]{
+            if(!SendAddress(com, addr)) return false;
+            if(!ProgramPage(com, (char)69, new Hex[]{
                 new Hex(pages[0]), new Hex(pages[1]),
                 new Hex(appid[0]), new Hex(appid[1]),
                 new Hex(pcbid[0]), new Hex(pcbid[1]),
                 new Hex(vers[0]), new Hex(vers[1]),
                 new Hex(flgs[0]), new Hex(flgs[1]),
                 new Hex((byte)0x00), new Hex((byte)0x00)
-            });
+            })) return false;
 
             if(checksums.Length > 256) {
-                SendAddress(com, (ushort)(addr+250));
-                ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 0, 256));
-                SendAddress(com, (ushort)(addr+378));
-                ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 256, checksums.Length));
+                if(!SendAddress(com, (ushort)(addr+250))) return false;
+                if(!ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 0, 256))) return false;
+                if(!SendAddress(com, (ushort)(addr+378))) return false;
+                if(!ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 256, checksums.Length))) return false;
             } else {
-                SendAddress(com, (ushort)(addr+250));
-                ProgramPage(com, (char)'E', checksums);
+                if(!SendAddress(com, (ushort)(addr+250))) return false;
+                if(!ProgramPage(com, (char)'E', checksums)) return false;
             }
             return true;
         }

@@ -83,6 +83,17 @@ namespace JallaLin.Tests {
         }
 
         [Fact]
+        public void BootloaderRefusingAnAddressOrAPageFails() {
+            using(Board board = new Board()) {
+                board.Device.Refuse = 0x55;
+                Assert.False(new AvrProg().Program(new AvrImage(Files.Data("app.hex")), board.Com, 'F'));
+                Assert.False(new JntProg().Program(Jnt(), board.Com, 'E'));
+                board.Device.Refuse = 0x64;
+                Assert.False(new JntProg().Program(Jnt(), board.Com, 'E'));
+            }
+        }
+
+        [Fact]
         public void JntImageThroughTheHttpApiFromTheStart() {
             Device device = new Device();
             string ip = "127.0.0.1:" + FreePort();

@@ -16,6 +16,8 @@ namespace Stubs {
         private SerialPort port;
         private HttpListener http;
         private int address = 0;
+        /* a bootloader command (0x55 or 0x64) that the board answers with 15, as on a failed handshake */
+        public int Refuse = -1;
 
         public Device() {
             Array.Fill(Flash, (byte)0xFF);
@@ -64,6 +66,7 @@ namespace Stubs {
                         int lo = port.ReadByte();
                         int hi = port.ReadByte();
                         port.ReadByte();
+                        if(cmd == Refuse) { Answer(0x15); continue; }
                         address = ((hi<<8)|lo)*2;
                         Answer(0x14, 0x10);
                     } else if(cmd == 0x64) {
@@ -73,6 +76,7 @@ namespace Stubs {
                         bool flash = port.ReadByte() == 'F';
                         byte[] data = ReadBytes(len);
                         port.ReadByte();
+                        if(cmd == Refuse) { Answer(0x15); continue; }
                         if(flash) Write(Flash, "flash", address, data);
                         else Write(Eeprom, "eeprom", address, data);
                         Answer(0x14, 0x10);
