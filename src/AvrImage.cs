@@ -30,7 +30,7 @@ namespace JallaLin {
             Hex[] pad = new Hex[256];
             int i=0;
             for(; i<page.Length; i+=1) pad[i] = page[i];
-            for(; i<pad.Length; i+=1) pad[i] = new Hex((byte)0x0000);
+            for(; i<pad.Length; i+=1) pad[i] = new Hex(0x00);
             return pad;
         }
 

@@ -6,7 +6,7 @@ namespace JallaLin {
         protected byte[] ToBytePair(int number) {
             byte msb = (byte)(number>>8);
             byte lsb = (byte)(number&0xFF);
-            return (new byte[]{msb,lsb});
+            return new byte[]{msb,lsb};
         }
 
         public bool Program(JntImage jntImg, string ip) {
@@ -62,23 +62,23 @@ namespace JallaLin {
 
             ushort addr = (ushort)(target=='E' ? 60000 : 60500);
             if(!SendAddress(com, addr)) return false;
-            if(!ProgramPage(com, (char)69, new Hex[]{
+            if(!ProgramPage(com, 'E', new Hex[]{
                 new Hex(pages[0]), new Hex(pages[1]),
                 new Hex(appid[0]), new Hex(appid[1]),
                 new Hex(pcbid[0]), new Hex(pcbid[1]),
                 new Hex(vers[0]), new Hex(vers[1]),
                 new Hex(flgs[0]), new Hex(flgs[1]),
-                new Hex((byte)0x00), new Hex((byte)0x00)
+                new Hex(0x00), new Hex(0x00)
             })) return false;
 
             if(checksums.Length > 256) {
                 if(!SendAddress(com, (ushort)(addr+250))) return false;
-                if(!ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 0, 256))) return false;
+                if(!ProgramPage(com, 'E', Helper.Subset<Hex>(checksums, 0, 256))) return false;
                 if(!SendAddress(com, (ushort)(addr+378))) return false;
-                if(!ProgramPage(com, (char)'E', Helper.Subset<Hex>(checksums, 256, checksums.Length))) return false;
+                if(!ProgramPage(com, 'E', Helper.Subset<Hex>(checksums, 256, checksums.Length))) return false;
             } else {
                 if(!SendAddress(com, (ushort)(addr+250))) return false;
-                if(!ProgramPage(com, (char)'E', checksums)) return false;
+                if(!ProgramPage(com, 'E', checksums)) return false;
             }
             return true;
         }
