@@ -20,8 +20,7 @@ namespace JallaLin {
             for(int i=0; i<avrImg.PageCount; i+=1) {
                 curr_page = i;
                 if(!SendAddress(com, (ushort)(i*128))) return false;
-                bool success = ProgramPage(com, target, avrImg.GetPaddedPage(i));
-                if(!success) return false;
+                if(!ProgramPage(com, target, avrImg.GetPaddedPage(i))) return false;
                 checksums[i] = new Hex(avrImg.GetPageCksum(i));
             }
 

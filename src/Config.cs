@@ -35,7 +35,7 @@ namespace JallaLin {
         public override string ToString() {
             string result = "loaded " + path + "\n\n";
             for(int i=0; i<keys.Size(); i+=1) {
-                string k = keys.ToArray()[i];
+                string k = keys.Get(i);
                 string v = map[k];
                 if(v==null) {
                     v = "[none]";

@@ -99,8 +99,7 @@ namespace JallaLin {
             private string RecData() {
                 string result = "";
                 for(int i=0; i<data.Length; i+=1) {
-                    Hex tmp = data[i];
-                    result += tmp.ToString() + " ";
+                    result += data[i] + " ";
                 }
                 return result;
             }
@@ -153,8 +152,8 @@ namespace JallaLin {
             for(int i=0; i<records.Size(); i+=1) {
                 Record rec = records.Get(i);
                 Hex[] data = rec.HexData();
-                foreach(Hex hext in data)
-                    FillPages(hext);
+                foreach(Hex hex in data)
+                    FillPages(hex);
             }
         }
 
@@ -186,8 +185,8 @@ namespace JallaLin {
         public byte GetPageCksum(int index) {
             Hex[] page = GetPage(index);
             byte sum = 0;
-            foreach(Hex hext in page)
-                sum += hext.GetByte();
+            foreach(Hex hex in page)
+                sum += hex.GetByte();
             return sum;
         }
 
