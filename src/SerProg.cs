@@ -6,6 +6,7 @@ namespace JallaLin {
         public bool program = true;
         public bool force = false;
         private const int TRIES = 5;
+        private const int CHUNK_SIZE = 64;
 
         public bool Program(JntImage jntImg, Serial com) {
             /* 
@@ -30,7 +31,6 @@ namespace JallaLin {
             for(int i=0; i<jntImg.PageCount; i+=1) {
                 curr_page = i;
                 Hex[] page = jntImg.GetPaddedPage(i);
-                int CHUNK_SIZE = 64;
 
                 /* 256 byte page, 64 byte chunks - 4 chunks per page */
                 for(int j=0; j<4; j+=1) {
@@ -84,14 +84,14 @@ namespace JallaLin {
             int count = 0;
             while(checksums.Length>0) {
                 byte[] chk = Helper.Subset<byte>(checksums, 0, checksums.Length);
-                if(checksums.Length>64) {
-                    chk = Helper.Subset<byte>(chk, 0, 64);
+                if(checksums.Length>CHUNK_SIZE) {
+                    chk = Helper.Subset<byte>(chk, 0, CHUNK_SIZE);
                 }
                 checksums = Helper.Subset<byte>(checksums, chk.Length, checksums.Length);
-                if(!api.WriteEeprom(com, 120500 + count*64 + jntImg.BootAddr, chk)) {
+                if(!api.WriteEeprom(com, 120500 + count*CHUNK_SIZE + jntImg.BootAddr, chk)) {
                     Console.WriteLine("SerProg.Program(): error checksum"); return false;
                 }
-                if(chk.Length==64) count+=1;
+                if(chk.Length==CHUNK_SIZE) count+=1;
             }
             return true;
         }
