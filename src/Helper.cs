@@ -4,8 +4,8 @@ namespace JallaLin {
         public static string[] FilterComments(string[] lines) {
             ArrayList<string> kept = new ArrayList<string>();
             foreach(string line in lines) {
-                string tmp = line.Trim();
-                if(tmp.Length != 0 && !tmp.StartsWith("#"))
+                string trimmed = line.Trim();
+                if(trimmed.Length != 0 && !trimmed.StartsWith("#"))
                     kept.Add(line);
             }
             return kept.ToArray();
